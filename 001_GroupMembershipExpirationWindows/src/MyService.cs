@@ -7,6 +7,7 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Timers;
+using GroupMember = GroupMembershipExpiration.WindowsService.Models.GroupMember;
 
 namespace GroupMembershipExpiration.WindowsService
 {

@@ -1998,5 +1998,80 @@ namespace DaldeVia
                 return false;
             }
         }
+
+        /// <summary>
+        /// Lists the members of the group whose CN is GroupName, each with its sAMAccountName and
+        /// DN. A missing group, a group without members or any error gives the list found so far,
+        /// so the caller's pass never throws.
+        /// </summary>
+        static public List<Models.GenericGroupMember> GenericGetGroupMembers(Models.DomainInfo DomainInfo, string GroupName)
+        {
+            List<Models.GenericGroupMember> Members = new List<Models.GenericGroupMember>();
+            try
+            {
+                using (DirectoryEntry rootEntry = new DirectoryEntry("LDAP://" + DomainInfo.FQDN + "/" + DomainInfo.DN, DomainInfo.NetBIOS + "\\" + DomainInfo.UserName, DomainInfo.Password))
+                {
+                    using (DirectorySearcher search = new DirectorySearcher(rootEntry))
+                    {
+                        search.Filter = $"(&(objectCategory=group)(CN={EscapeLdapFilterValue(GroupName)}))";
+                        search.PropertiesToLoad.Add("member");
+                        search.PropertiesToLoad.Add("sAMAccountName");
+                        SearchResult searchResult = search.FindOne();
+                        if (searchResult != null && searchResult.Properties.Contains("member"))
+                        {
+                            // The same searcher then finds each member by its DN.
+                            foreach (string Member in searchResult.Properties["member"])
+                            {
+                                search.Filter = $"(distinguishedName={EscapeLdapFilterValue(Member)})";
+                                SearchResult memberResult = search.FindOne();
+                                Models.GenericGroupMember GroupMember = new Models.GenericGroupMember();
+                                GroupMember.GroupName = GroupName;
+                                GroupMember.DistinguishedName = Member;
+                                if (memberResult != null && memberResult.Properties.Contains("sAMAccountName"))
+                                {
+                                    GroupMember.sAMAccountName = memberResult.Properties["sAMAccountName"][0].ToString();
+                                }
+                                Members.Add(GroupMember);
+                            }
+                        }
+                    }
+                }
+            }
+            catch { }
+            return Members;
+        }
+        /// <summary>
+        /// Takes MemberDN out of the member values of the group whose CN is GroupName. True when it
+        /// was a member and the change was committed; any error before that gives false.
+        /// </summary>
+        static public bool GenericRemoveGroupMember(Models.DomainInfo DomainInfo, string GroupName, string MemberDN)
+        {
+            bool Removed = false;
+            try
+            {
+                using (DirectoryEntry rootEntry = new DirectoryEntry("LDAP://" + DomainInfo.FQDN + "/" + DomainInfo.DN, DomainInfo.NetBIOS + "\\" + DomainInfo.UserName, DomainInfo.Password))
+                {
+                    using (DirectorySearcher search = new DirectorySearcher(rootEntry))
+                    {
+                        search.Filter = $"(&(objectCategory=group)(CN={EscapeLdapFilterValue(GroupName)}))";
+                        SearchResult searchResult = search.FindOne();
+                        if (searchResult != null)
+                        {
+                            using (DirectoryEntry Group = searchResult.GetDirectoryEntry())
+                            {
+                                if (Group.Properties["member"].Contains(MemberDN))
+                                {
+                                    Group.Properties["member"].Remove(MemberDN);
+                                    Group.CommitChanges();
+                                    Removed = true;
+                                }
+                            }
+                        }
+                    }
+                }
+            }
+            catch { }
+            return Removed;
+        }
     }
 }

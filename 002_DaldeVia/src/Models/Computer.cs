@@ -1,0 +1,9 @@
+namespace DaldeVia.Models
+{
+    public class Computer
+    {
+        public string ComputerName;
+        public string DistinguishedName;
+        public string OperatingSystem;
+    }
+}

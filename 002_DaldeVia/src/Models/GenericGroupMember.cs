@@ -1,0 +1,9 @@
+namespace DaldeVia.Models
+{
+    public class GenericGroupMember
+    {
+        public string GroupName;
+        public string sAMAccountName;
+        public string DistinguishedName;
+    }
+}

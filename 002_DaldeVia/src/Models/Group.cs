@@ -1,0 +1,8 @@
+namespace DaldeVia.Models
+{
+    public class Group
+    {
+        public string GroupName;
+        public string GroupDescription;
+    }
+}
