@@ -78,12 +78,15 @@ namespace Tests
         [Fact]
         public void ExpiredMembersAreRecordedThenRemovedFromTheGroup()
         {
+            // Two groups, so that each group's pass keeps the other's records.
             string group = Domain.CreateGroup("expiry");
             string user = Domain.CreateUser("expiry");
             Domain.SambaTool("group", "addmembers", group, user);
+            string otherGroup = Domain.CreateGroup("expiry");
+            Domain.SambaTool("group", "addmembers", otherGroup, Domain.CreateUser("expiry"));
 
             // A copy of the program with its own settings: the test domain, a pass every second,
-            // no allowed minutes and the new group.
+            // no allowed minutes and the new groups.
             string folder = NewFolder();
             foreach (string file in new[] { Program, "DaldeVia.dll", "Topshelf.dll", "Newtonsoft.Json.dll" })
             {
@@ -94,7 +97,7 @@ namespace Tests
             {
                 settings.AppendFormat("<add key=\"{0}\" value=\"{1}\" />", key, ConfigurationManager.AppSettings[key]);
             }
-            settings.AppendFormat("<add key=\"HistoryFile\" value=\"history.json\" /><add key=\"Interval\" value=\"1\" /><add key=\"AllowedNumberOfMinutes\" value=\"0\" /><add key=\"Groups\" value=\"{0}\" />", group);
+            settings.AppendFormat("<add key=\"HistoryFile\" value=\"history.json\" /><add key=\"Interval\" value=\"1\" /><add key=\"AllowedNumberOfMinutes\" value=\"0\" /><add key=\"Groups\" value=\"{0};{1}\" />", group, otherGroup);
             File.WriteAllText(Path.Combine(folder, Program + ".config"), settings.Append("</appSettings></configuration>").ToString());
             string historyFile = Path.Combine(folder, "history.json");
 

@@ -95,11 +95,13 @@ namespace GroupMembershipExpiration.WindowsService
             List<GenericGroupMember> groupMembers = new List<GenericGroupMember>();
             groupMembers = DaldeVia.ActiveDirectory.GenericGetGroupMembers(_domainInfo, groupName);
 
-            List<GroupMember> current = new List<GroupMember>();
+            // Other groups' records are kept as they are.
+            List<GroupMember> current = history.Where(g => g.GroupName != groupName).ToList();
             foreach(GenericGroupMember groupMember in groupMembers)
             {
-                // Members are matched on DistinguishedName only, taking the first match.
-                GroupMember history_item = history.Where(g => g.DistinguishedName == groupMember.DistinguishedName).FirstOrDefault();
+                // Members are matched on group and DistinguishedName, so a user in two groups has a
+                // clock in each.
+                GroupMember history_item = history.Where(g => g.GroupName == groupName && g.DistinguishedName == groupMember.DistinguishedName).FirstOrDefault();
                 if(history_item == null)
                 {
                     // A new member's clock starts now.
@@ -131,8 +133,7 @@ namespace GroupMembershipExpiration.WindowsService
                 }
             }
 
-            // This overwrites the file with only this group's current members. Anyone no longer in
-            // the group drops out of history.
+            // Anyone no longer in this group drops out of history.
             File.WriteAllText(_historyFile, JsonConvert.SerializeObject(current));
         }
     }

@@ -300,7 +300,8 @@ namespace DaldeVia
         }
         static public bool AddMemberToActiveDirectoryGroup(string GroupName, string GroupMemberName, out string Message)
         {
-            string sPath = ActiveDirectory.GetObjectDn(GroupMemberName);
+            string GroupDN = ActiveDirectory.GetObjectDn(GroupName);
+            string sPath = string.IsNullOrEmpty(GroupDN) ? GroupDN : "LDAP://" + GroupDN;
             if (!string.IsNullOrEmpty(sPath))
             {
                 if (DirectoryEntry.Exists(sPath))
@@ -695,11 +696,10 @@ namespace DaldeVia
         {
             try
             {
-                string PathWork = GetFQDN(LDAPPathorFQDN);
+                string PathWork = LDAPPathorFQDN.ToUpper().Contains("DC=") ? GetFQDN(LDAPPathorFQDN) : LDAPPathorFQDN.Trim();
                 // The first label of the FQDN is taken as the NetBIOS name. Example: "corp.local"
-                // gives "corp". A single-label name has no dot, so Substring throws and the catch
-                // returns "".
-                return (PathWork.Substring(0, PathWork.IndexOf(".")));
+                // gives "corp", and a single-label name such as "corp" is its own NetBIOS name.
+                return PathWork.Split('.')[0];
             }
             catch
             {
@@ -1140,8 +1140,8 @@ namespace DaldeVia
             thumbnailPhotoUpdated = false;
             try
             {
-                bool setjpegPhoto = false;
-                bool setthumbnailPhoto = false;
+                bool setjpegPhoto = true;
+                bool setthumbnailPhoto = true;
                 if (setjpegPhoto || setthumbnailPhoto)
                 {
                     DirectoryEntry dirEntry = new DirectoryEntry(String.Format("LDAP://{0}/{1}", DomainInfo.FQDN, DomainInfo.DN), string.Format(@"{0}\{1}", DomainInfo.NetBIOS, DomainInfo.UserName), DomainInfo.Password);
@@ -1425,6 +1425,10 @@ namespace DaldeVia
                                                         mprops.Add(searchResult2.Properties[Property][0].ToString());
                                                     }
                                                 }
+                                                else
+                                                {
+                                                    mprops.Add(searchResult2.Properties[Property][0].ToString());
+                                                }
                                             }
 
                                             Members.Add(searchResult2.Properties[Key][0].ToString(), mprops);
@@ -1495,6 +1499,10 @@ namespace DaldeVia
                                                     {
                                                         mprops.Add(sr.Properties[Property][0].ToString());
                                                     }
+                                                }
+                                                else
+                                                {
+                                                    mprops.Add(sr.Properties[Property][0].ToString());
                                                 }
                                             }
                                             Members.Add(sr.Properties[Key][0].ToString(), mprops);
@@ -1724,8 +1732,8 @@ namespace DaldeVia
             }
         }
         /// <summary>
-        /// Each user gets mail and the manager's name and mail. Missing values become "". A manager
-        /// without mail also clears the manager's name, because both sit in one try.
+        /// Each user gets mail and the manager's name and mail. Each missing value becomes "" on its
+        /// own.
         /// </summary>
         static public bool GetUsersWithManages(Models.DomainInfo DomainInfo, out List<Models.User> UsersWithManages, out string Message, out int MessageVerboseLevel)
         {
@@ -1766,14 +1774,18 @@ namespace DaldeVia
                             {
                                 string ManagerDN = objUser.Properties["manager"][0].ToString();
                                 DirectoryEntry objManager = new DirectoryEntry("LDAP://" + DomainInfo.FQDN + "/" + ManagerDN, DomainInfo.NetBIOS + "\\" + DomainInfo.UserName, DomainInfo.Password);
-                                ManagerUserName = objManager.Properties["sAMAccountName"].Value.ToString();
-                                ManagerEMailAddress = objManager.Properties["mail"].Value.ToString();
+                                try
+                                {
+                                    ManagerUserName = objManager.Properties["sAMAccountName"].Value.ToString();
+                                }
+                                catch { }
+                                try
+                                {
+                                    ManagerEMailAddress = objManager.Properties["mail"].Value.ToString();
+                                }
+                                catch { }
                             }
-                            catch
-                            {
-                                ManagerUserName = "";
-                                ManagerEMailAddress = "";
-                            }
+                            catch { }
                             Models.User User = new Models.User();
                             User.UserName = UserName;
                             User.UserEMailAddress = UserEMailAddress;
