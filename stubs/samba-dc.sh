@@ -40,6 +40,10 @@ for user in expiring.alice expiring.bob; do
 done
 samba-tool group addmembers "$GROUP" expiring.alice,expiring.bob -H "$db" >/dev/null
 
+# Anonymous binds may read the domain, as a domain member's process can.
+samba-tool forest directory_service dsheuristics 0000002 -H "$db" >/dev/null
+samba-tool dsacl set -H "$db" --objectdn=DC=corp,DC=example,DC=test --sddl='(A;CI;RPLCLORC;;;AN)' >/dev/null
+
 samba -s "$dir/etc/smb.conf" -i -M single >"$dir/samba.log" 2>&1 &
 samba_pid=$!
 for _ in $(seq 60); do

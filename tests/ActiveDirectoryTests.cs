@@ -59,5 +59,20 @@ namespace Tests
             Assert.Equal(manager, found.ManagerUserName);
             Assert.Equal("", found.ManagerEMailAddress);
         }
+
+        [Fact]
+        public void AuthorizationGroupsIncludeNestedOnes()
+        {
+            string user = Domain.CreateUser("nested");
+            string inner = Domain.CreateGroup("inner");
+            string outer = Domain.CreateGroup("outer");
+            Domain.SambaTool("group", "addmembers", inner, user);
+            Domain.SambaTool("group", "addmembers", outer, inner);
+
+            List<string> groups = ActiveDirectory.GetGroups(user).Select(g => g.Name).ToList();
+            Assert.Contains(inner, groups);
+            Assert.Contains(outer, groups);
+            Assert.Empty(ActiveDirectory.GetGroups(Domain.UniqueName("nobody")));
+        }
     }
 }
