@@ -2,6 +2,7 @@ using DaldeVia;
 using DaldeVia.Models;
 using System;
 using System.Diagnostics;
+using System.DirectoryServices;
 using System.Threading;
 
 namespace Tests
@@ -64,6 +65,20 @@ namespace Tests
             string name = UniqueName(prefix);
             SambaTool("group", "add", name);
             return name;
+        }
+
+        /// <summary>
+        /// The entry of a user or group of the Users container, bound with the domain's credentials.
+        /// </summary>
+        public static DirectoryEntry Entry(string name)
+        {
+            DomainInfo info = Info();
+            return new DirectoryEntry("LDAP://" + info.FQDN + "/" + DN(name), info.NetBIOS + "\\" + info.UserName, info.Password);
+        }
+
+        public static string DN(string name)
+        {
+            return "CN=" + name + ",CN=Users," + Info().DN;
         }
 
         /// <summary>
