@@ -1,4 +1,3 @@
-using DaldeVia;
 using System;
 using System.Configuration;
 using System.Diagnostics;
