@@ -9,7 +9,8 @@ namespace Tests
 {
     /// <summary>
     /// The service runs as its own program under mono, in a terminal (script) so that Ctrl+C
-    /// reaches it as it does from a console.
+    /// reaches it as it does from a console. The terminal gets a type of its own: with none or
+    /// "dumb" (as under CI) mono does not treat it as a console and Ctrl+C kills the program.
     /// </summary>
     public class ServiceTests
     {
@@ -29,6 +30,7 @@ namespace Tests
                 start.UseShellExecute = false;
                 start.RedirectStandardInput = true;
                 start.RedirectStandardOutput = true;
+                start.EnvironmentVariables["TERM"] = "xterm";
                 process = Process.Start(start);
                 process.OutputDataReceived += (sender, e) => { lock (output) { output.AppendLine(e.Data); } };
                 process.BeginOutputReadLine();
