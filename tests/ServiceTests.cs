@@ -11,6 +11,8 @@ namespace Tests
     /// The service runs as its own program under mono, in a terminal (script) so that Ctrl+C
     /// reaches it as it does from a console. The terminal gets a type of its own: with none or
     /// "dumb" (as under CI) mono does not treat it as a console and Ctrl+C kills the program.
+    /// The shell that script starts execs mono: a shell left waiting (dash, when SHELL is unset,
+    /// as under CI) dies of the Ctrl+C itself, and script reports that as the exit code.
     /// </summary>
     public class ServiceTests
     {
@@ -25,7 +27,7 @@ namespace Tests
             public RunningService(string program, string folder)
             {
                 Folder = folder;
-                ProcessStartInfo start = new ProcessStartInfo("script", "-qfec \"mono '" + program + "'\" /dev/null");
+                ProcessStartInfo start = new ProcessStartInfo("script", "-qfec \"exec mono '" + program + "'\" /dev/null");
                 start.WorkingDirectory = folder;
                 start.UseShellExecute = false;
                 start.RedirectStandardInput = true;
