@@ -100,13 +100,16 @@ namespace Tests
             {
                 settings.AppendFormat("<add key=\"{0}\" value=\"{1}\" />", key, ConfigurationManager.AppSettings[key]);
             }
-            settings.AppendFormat("<add key=\"HistoryFile\" value=\"history.json\" /><add key=\"Interval\" value=\"1\" /><add key=\"AllowedNumberOfMinutes\" value=\"0\" /><add key=\"Groups\" value=\"{0};{1}\" />", group, otherGroup);
+            settings.AppendFormat("<add key=\"HistoryFile\" value=\"history/history.json\" /><add key=\"Interval\" value=\"1\" /><add key=\"AllowedNumberOfMinutes\" value=\"0\" /><add key=\"Groups\" value=\"{0};{1}\" />", group, otherGroup);
             File.WriteAllText(Path.Combine(folder, Program + ".config"), settings.Append("</appSettings></configuration>").ToString());
-            string historyFile = Path.Combine(folder, "history.json");
+            // The history folder is made only once a pass has failed for want of it.
+            string historyFile = Path.Combine(folder, "history", "history.json");
 
             using (RunningService service = new RunningService(Path.Combine(folder, Program), folder))
             {
-                Assert.True(Domain.WaitFor(() => File.Exists(historyFile) && File.ReadAllText(historyFile).Contains("CN=" + user + ","), 30), "first pass records the member\n" + service.Output);
+                Assert.True(Domain.WaitFor(() => service.Output.Split(new[] { "Heartbeat" }, StringSplitOptions.None).Length > 2, 30), "a failed pass is followed by another\n" + service.Output);
+                Directory.CreateDirectory(Path.GetDirectoryName(historyFile));
+                Assert.True(Domain.WaitFor(() => File.Exists(historyFile) && File.ReadAllText(historyFile).Contains("CN=" + user + ","), 30), "the next pass records the member\n" + service.Output);
                 Assert.True(Domain.WaitFor(() => !Domain.SambaTool("group", "listmembers", group).Contains(user), 30), "a later pass removes the member\n" + service.Output);
                 Assert.Equal(0, service.Stop());
             }

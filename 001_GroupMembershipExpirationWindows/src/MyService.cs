@@ -71,15 +71,21 @@ namespace GroupMembershipExpiration.WindowsService
 
             List<string> groups = DaldeVia.Config.GetMultiValue("Groups");
 
-            foreach (string groupName in groups)
+            try
             {
-                ProcessGroup(groupName);
+                foreach (string groupName in groups)
+                {
+                    ProcessGroup(groupName);
+                }
             }
-
-            // Re-arm only when no stop was requested during this pass.
-            if (!_requestStop)
+            finally
             {
-                _timer.Start();
+                // Re-arm only when no stop was requested during this pass, also after a pass that
+                // failed, so the next one tries again.
+                if (!_requestStop)
+                {
+                    _timer.Start();
+                }
             }
         }
 
