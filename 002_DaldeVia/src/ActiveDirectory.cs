@@ -58,7 +58,7 @@ namespace DaldeVia
             {
                 // The DirectoryEntry uses the current process credentials and the default server
                 // for the OU path.
-                DirectoryEntry de = new DirectoryEntry("LDAP://" + OUPath);
+                using DirectoryEntry de = new DirectoryEntry("LDAP://" + OUPath);
                 using (DirectorySearcher ds = new DirectorySearcher())
                 {
                     ds.SearchRoot = de;
@@ -80,7 +80,7 @@ namespace DaldeVia
                     // The search covers the whole subtree under the OU. Only cn, distinguishedName
                     // and operatingSystem are copied into the model, even though more attributes
                     // are loaded.
-                    SearchResultCollection results = ds.FindAll();
+                    using SearchResultCollection results = ds.FindAll();
                     foreach (SearchResult sr in results)
                     {
                         try
@@ -635,7 +635,7 @@ namespace DaldeVia
                                 // Skips the admin group itself, Domain Admins, and any group the
                                 // caller excluded, so those stay directly in the local
                                 // Administrators group.
-                                if ((!AdminGroupName.EndsWith(GroupMember.GroupMemberName)) && (GroupMember.GroupMemberName != "Domain Admins") && (!ExcludedDomainGroups.Contains(GroupMember.GroupMemberName)))
+                                if ((AdminGroupName != GroupMember.GroupMemberName) && (GroupMember.GroupMemberName != "Domain Admins") && (!ExcludedDomainGroups.Contains(GroupMember.GroupMemberName)))
                                 {
                                     if (AddMemberToActiveDirectoryGroup(AdminGroupOU, AdminGroupName, GroupMember.GroupMemberName, out BaseMessage))
                                     {
@@ -688,8 +688,8 @@ namespace DaldeVia
             }
             StrWork = StrWork.Substring(StrWork.ToUpper().IndexOf("DC="));
             // The ",DC=" separators are replaced first so that only the leading "DC=" is left for
-            // the second Replace to strip.
-            StrWork = StrWork.Replace(",DC=", ".").Replace("DC=", "");
+            // the second Replace to strip. Both ignore case, as the IndexOf above does.
+            StrWork = Strings.ReplaceInsensitive(Strings.ReplaceInsensitive(StrWork, ",DC=", "."), "DC=", "");
             return StrWork;
         }
         static public string GetNetBios(string LDAPPathorFQDN)
@@ -1410,7 +1410,12 @@ namespace DaldeVia
                                             List<string> mprops = new List<string>();
                                             foreach (string Property in PropertiesToLoad)
                                             {
-                                                if (long.TryParse(searchResult2.Properties[Property][0].ToString(), out long ldate))
+                                                if (!searchResult2.Properties.Contains(Property))
+                                                {
+                                                    // A member without this property gets "" in its place.
+                                                    mprops.Add("");
+                                                }
+                                                else if (long.TryParse(searchResult2.Properties[Property][0].ToString(), out long ldate))
                                                 {
                                                     // Large integer attributes are taken to be FILETIME
                                                     // values, that is 100 ns ticks since 1601 UTC, and
@@ -1489,7 +1494,12 @@ namespace DaldeVia
                                             List<string> mprops = new List<string>();
                                             foreach (string Property in PropertiesToLoad)
                                             {
-                                                if (long.TryParse(sr.Properties[Property][0].ToString(), out long ldate))
+                                                if (!sr.Properties.Contains(Property))
+                                                {
+                                                    // A member without this property gets "" in its place.
+                                                    mprops.Add("");
+                                                }
+                                                else if (long.TryParse(sr.Properties[Property][0].ToString(), out long ldate))
                                                 {
                                                     if (DateTime.TryParse(DateTime.FromFileTimeUtc(ldate).ToString(), out DateTime tdate))
                                                     {
@@ -1687,8 +1697,8 @@ namespace DaldeVia
             Users = new List<string>();
             try
             {
-                DirectoryEntry root = new DirectoryEntry("LDAP://" + DomainInfo.FQDN + "/" + DomainInfo.DN, DomainInfo.NetBIOS + "\\" + DomainInfo.UserName, DomainInfo.Password);
-                DirectorySearcher search = new DirectorySearcher(root);
+                using DirectoryEntry root = new DirectoryEntry("LDAP://" + DomainInfo.FQDN + "/" + DomainInfo.DN, DomainInfo.NetBIOS + "\\" + DomainInfo.UserName, DomainInfo.Password);
+                using DirectorySearcher search = new DirectorySearcher(root);
                 search.PageSize = 1000;
                 search.PropertiesToLoad.Add("cn");
                 search.PropertiesToLoad.Add("distinguishedName");
@@ -1699,7 +1709,7 @@ namespace DaldeVia
                 search.PropertiesToLoad.Add("description");
                 search.PropertiesToLoad.Add("manager");
                 search.Filter = "(&(objectCategory=person)(objectClass=user))";
-                SearchResultCollection searchResultCollection = search.FindAll();
+                using SearchResultCollection searchResultCollection = search.FindAll();
                 // An empty domain result is reported as failure with level 2, not as an empty
                 // success.
                 if (searchResultCollection.Count > 0)
