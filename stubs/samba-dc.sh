@@ -11,7 +11,7 @@
 set -euo pipefail
 
 ADMIN_PASSWORD='Stand-in.Dc.2026'
-GROUP=ExpiringGroup  # the Groups setting of 001_GroupMembershipExpirationWindows/App.config
+GROUP=ExpiringGroup  # the Groups setting of GroupMembershipExpiration.WindowsService/App.config
 
 dir=$(mktemp -d /tmp/samba-dc.XXXXXX)
 samba_pid=""
