@@ -98,8 +98,7 @@ namespace GroupMembershipExpiration.WindowsService
                 history = JsonConvert.DeserializeObject<List<GroupMember>>(File.ReadAllText(_historyFile));
             }
 
-            List<GenericGroupMember> groupMembers = new List<GenericGroupMember>();
-            groupMembers = DaldeVia.ActiveDirectory.GenericGetGroupMembers(_domainInfo, groupName);
+            List<GenericGroupMember> groupMembers = DaldeVia.ActiveDirectory.GenericGetGroupMembers(_domainInfo, groupName);
 
             // Other groups' records are kept as they are.
             List<GroupMember> current = history.Where(g => g.GroupName != groupName).ToList();
@@ -107,8 +106,8 @@ namespace GroupMembershipExpiration.WindowsService
             {
                 // Members are matched on group and DistinguishedName, so a user in two groups has a
                 // clock in each.
-                GroupMember history_item = history.Where(g => g.GroupName == groupName && g.DistinguishedName == groupMember.DistinguishedName).FirstOrDefault();
-                if(history_item == null)
+                GroupMember historyItem = history.Where(g => g.GroupName == groupName && g.DistinguishedName == groupMember.DistinguishedName).FirstOrDefault();
+                if(historyItem == null)
                 {
                     // A new member's clock starts now.
                     current.Add(new GroupMember()
@@ -123,9 +122,9 @@ namespace GroupMembershipExpiration.WindowsService
                 {
                     // The test is strictly greater. With 10 minutes, a member first seen at 9:00
                     // is removed on the first pass after 9:10.
-                    if ((DateTime.Now - history_item.FirstDateObserved).TotalMinutes > _allowedNumberOfMinutes)
+                    if ((DateTime.Now - historyItem.FirstDateObserved).TotalMinutes > _allowedNumberOfMinutes)
                     {
-                        current.Remove(history_item);
+                        current.Remove(historyItem);
                         // Removed members are not written back, so if they are re-added later they
                         // get a fresh period.
                         DaldeVia.ActiveDirectory.GenericRemoveGroupMember(_domainInfo, groupName, groupMember.DistinguishedName);
@@ -134,7 +133,7 @@ namespace GroupMembershipExpiration.WindowsService
                     {
                         // Keeping the original FirstDateObserved lets time keep adding up across
                         // passes.
-                        current.Add(history_item);
+                        current.Add(historyItem);
                     }
                 }
             }
