@@ -123,8 +123,7 @@ namespace DaldeVia
                 try
                 {
                     DirectoryEntry domain = new DirectoryEntry("LDAP://" + OUPath);
-                    DirectoryEntry group;
-                    group = domain.Children.Add("CN=" + GroupName, "group");
+                    DirectoryEntry group = domain.Children.Add("CN=" + GroupName, "group");
                     group.Properties["sAmAccountName"].Value = GroupName;
                     group.CommitChanges();
                     Message = string.Format("{0}\t\"{1}\"\t{2}", "CreateGroup", sPath, "Created");
@@ -163,8 +162,7 @@ namespace DaldeVia
             {
                 // An object that already exists also has its SID returned, so callers get a SID on
                 // both the "created" and "already exists" paths.
-                var SecIDSid = new System.Security.Principal.SecurityIdentifier(CheckGroup.Properties["objectSid"][0] as byte[], 0);
-                SID = SecIDSid.Value;
+                SID = new System.Security.Principal.SecurityIdentifier(CheckGroup.Properties["objectSid"][0] as byte[], 0).Value;
                 KeyExists = true;
             }
             catch (COMException)
@@ -179,8 +177,7 @@ namespace DaldeVia
                 {
                     DirectoryEntry domain = new DirectoryEntry(@"LDAP://" + DomainInfo.FQDN + @"/" + OUPath,
                    string.Format(@"{0}\{1}", DomainInfo.NetBIOS, DomainInfo.UserName), DomainInfo.Password);
-                    DirectoryEntry Group;
-                    Group = domain.Children.Add("CN=" + GroupName, "group");
+                    DirectoryEntry Group = domain.Children.Add("CN=" + GroupName, "group");
                     Group.Properties["sAMAccountName"].Value = GroupName;
                     Group.Properties["description"].Value = GroupDescription;
                     // managedBy needs a DN. GroupOwner is resolved through cn first and then
@@ -189,8 +186,7 @@ namespace DaldeVia
                     // objectSid is assigned by the server, so it can be read only after
                     // CommitChanges.
                     Group.CommitChanges();
-                    var SecIDSid = new System.Security.Principal.SecurityIdentifier(Group.Properties["objectSid"][0] as byte[], 0);
-                    SID = SecIDSid.Value;
+                    SID = new System.Security.Principal.SecurityIdentifier(Group.Properties["objectSid"][0] as byte[], 0).Value;
                     Message = string.Format("{0}\t\"{1}\"\t{2}", "CreateGroup", sPath, "Created");
                     return true;
                 }
@@ -250,8 +246,7 @@ namespace DaldeVia
                         // A readable objectSid means the name is taken and the loop moves on to
                         // the next number. GroupSID is overwritten by each taken name until a free
                         // one is found.
-                        var SecIDSid = new System.Security.Principal.SecurityIdentifier(CheckGroup.Properties["objectSid"][0] as byte[], 0);
-                        GroupSID = SecIDSid.Value;
+                        GroupSID = new System.Security.Principal.SecurityIdentifier(CheckGroup.Properties["objectSid"][0] as byte[], 0).Value;
                         KeyExists = true;
                     }
                     catch (COMException)
@@ -268,14 +263,12 @@ namespace DaldeVia
                     {
                         DirectoryEntry domain = new DirectoryEntry(@"LDAP://" + DomainInfo.FQDN + @"/" + OUPath,
                        string.Format(@"{0}\{1}", DomainInfo.NetBIOS, DomainInfo.UserName), DomainInfo.Password);
-                        DirectoryEntry Group;
-                        Group = domain.Children.Add("CN=" + GroupName, "group");
+                        DirectoryEntry Group = domain.Children.Add("CN=" + GroupName, "group");
                         Group.Properties["sAMAccountName"].Value = GroupName;
                         Group.Properties["description"].Value = GroupDescription;
                         Group.Properties["managedBy"].Value = GetObjectDn(GroupOwner, DomainInfo);
                         Group.CommitChanges();
-                        var SecIDSid = new System.Security.Principal.SecurityIdentifier(Group.Properties["objectSid"][0] as byte[], 0);
-                        GroupSID = SecIDSid.Value;
+                        GroupSID = new System.Security.Principal.SecurityIdentifier(Group.Properties["objectSid"][0] as byte[], 0).Value;
                         Message = string.Format("{0}\t\"{1}\"\t{2}", "CreateGroup", sPath, "Created");
                         return true;
                     }
@@ -309,10 +302,8 @@ namespace DaldeVia
                     try
                     {
                         DirectoryEntry group = new DirectoryEntry(sPath);
-                        bool check = false;
                         string MemberDN = ActiveDirectory.GetObjectDn(GroupMemberName);
-                        check = group.Properties["member"].Contains(MemberDN);
-                        if (!check)
+                        if (!group.Properties["member"].Contains(MemberDN))
                         {
                             group.Properties["member"].Add(MemberDN);
                             group.CommitChanges();
@@ -352,12 +343,10 @@ namespace DaldeVia
                 try
                 {
                     DirectoryEntry group = new DirectoryEntry(sPath);
-                    bool check = false;
                     string MemberDN = ActiveDirectory.GetObjectDn(GroupMemberName);
                     // The check is made before adding because adding a value that is already in
                     // "member" makes the server reject the commit.
-                    check = group.Properties["member"].Contains(MemberDN);
-                    if (!check)
+                    if (!group.Properties["member"].Contains(MemberDN))
                     {
                         group.Properties["member"].Add(MemberDN);
                         group.CommitChanges();
@@ -491,10 +480,7 @@ namespace DaldeVia
                         {
                             string s = deMember.Path.Replace("WinNT://", "");
                             string[] splits = s.Split('/');
-                            // The non-short-circuit '&' still evaluates both operands. Both are
-                            // plain bools with no side effects, so the result is the same as with
-                            // '&&'.
-                            if (splits.Length == 3 & LocalMembers)
+                            if (splits.Length == 3 && LocalMembers)
                             {
                                 Models.GroupMember groupMember = new Models.GroupMember();
                                 // For a local member, index 1 holds the computer or domain segment
@@ -504,7 +490,7 @@ namespace DaldeVia
                                 groupMember.Domain = splits[1];
                                 GroupMembers.Add(groupMember);
                             }
-                            else if (splits.Length == 2 & DomainMembers)
+                            else if (splits.Length == 2 && DomainMembers)
                             {
                                 Models.GroupMember groupMember = new Models.GroupMember();
                                 groupMember.GroupMemberName = splits[1];
@@ -869,8 +855,7 @@ namespace DaldeVia
                             if (ForReal)
                             {
                                 DirectoryEntry deDomain = new DirectoryEntry(@"LDAP://" + DomainInfo.FQDN + @"/" + ExtendedPath, DomainInfo.NetBIOS + "\\" + DomainInfo.UserName, DomainInfo.Password);
-                                DirectoryEntry OU;
-                                OU = deDomain.Children.Add("OU=" + part, "OrganizationalUnit");
+                                DirectoryEntry OU = deDomain.Children.Add("OU=" + part, "OrganizationalUnit");
                                 OU.CommitChanges();
                             }
                         }
@@ -1325,9 +1310,9 @@ namespace DaldeVia
 
                             DirectoryEntry folder = searchResult.GetDirectoryEntry();
                             DirectoryEntry parent = folder.Parent;
-                            if (!string.IsNullOrEmpty(parent.Path.ToString()))
+                            if (!string.IsNullOrEmpty(parent.Path))
                             {
-                                Parent = parent.Path.ToString();
+                                Parent = parent.Path;
                             }
 
                             // An empty operatingSystem lands in the else branch, so those machines
@@ -1366,8 +1351,7 @@ namespace DaldeVia
                 {
                     using (DirectorySearcher search = new DirectorySearcher(rootEntry))
                     {
-                        string filter = $"(&(objectCategory=group)(CN={EscapeLdapFilterValue(GroupName)}))";
-                        search.Filter = filter;
+                        search.Filter = $"(&(objectCategory=group)(CN={EscapeLdapFilterValue(GroupName)}))";
                         search.PropertiesToLoad.Add("memberOf");
                         search.PropertiesToLoad.Add("member");
                         search.PropertiesToLoad.Add("name");
@@ -1387,8 +1371,7 @@ namespace DaldeVia
                             {
                                 using (DirectorySearcher search2 = new DirectorySearcher(rootEntry))
                                 {
-                                    string filter2 = $"(&(objectCategory=*)(distinguishedName={EscapeLdapFilterValue(Member)}))";
-                                    search.Filter = filter2;
+                                    search.Filter = $"(&(objectCategory=*)(distinguishedName={EscapeLdapFilterValue(Member)}))";
                                     search.PropertiesToLoad.Add("memberOf");
                                     search.PropertiesToLoad.Add("member");
                                     search.PropertiesToLoad.Add("name");
@@ -1466,8 +1449,7 @@ namespace DaldeVia
                 {
                     using (DirectorySearcher search = new DirectorySearcher(rootEntry))
                     {
-                        string filter = "(&(objectCategory=person)(objectClass=user)(memberOf=*))";
-                        search.Filter = filter;
+                        search.Filter = "(&(objectCategory=person)(objectClass=user)(memberOf=*))";
                         search.PropertiesToLoad.Add("memberOf");
                         search.PropertiesToLoad.Add("name");
                         search.PropertiesToLoad.Add("sAMAccountName");
@@ -1888,7 +1870,6 @@ namespace DaldeVia
                     DirectoryEntry objUser = result.GetDirectoryEntry();
                     try
                     {
-                        int MemberOfCount = result.Properties["memberOf"].Count;
                         foreach (string memberOf in result.Properties["memberOf"])
                         {
                             try
