@@ -2,6 +2,7 @@ using System;
 using System.Collections;
 using System.Collections.Generic;
 using System.DirectoryServices;
+using System.DirectoryServices.AccountManagement;
 using System.Runtime.InteropServices;
 using System.Text;
 using System.Text.RegularExpressions;
@@ -154,7 +155,7 @@ namespace DaldeVia
             // credentials. The existence check reads objectSid, which throws a COMException when
             // the object is missing.
             string sPath = @"LDAP://" + DomainInfo.FQDN + @"/CN=" + GroupName + "," + OUPath;
-            bool KeyExists = false;
+            bool GroupExists = false;
             DirectoryEntry CheckGroup = new DirectoryEntry(sPath);
             CheckGroup.Username = string.Format(@"{0}\{1}", DomainInfo.NetBIOS, DomainInfo.UserName);
             CheckGroup.Password = DomainInfo.Password;
@@ -163,15 +164,15 @@ namespace DaldeVia
                 // An object that already exists also has its SID returned, so callers get a SID on
                 // both the "created" and "already exists" paths.
                 SID = new System.Security.Principal.SecurityIdentifier(CheckGroup.Properties["objectSid"][0] as byte[], 0).Value;
-                KeyExists = true;
+                GroupExists = true;
             }
             catch (COMException)
             {
                 SID = "";
-                KeyExists = false;
+                GroupExists = false;
             }
 
-            if (!KeyExists)
+            if (!GroupExists)
             {
                 try
                 {
@@ -220,7 +221,7 @@ namespace DaldeVia
         {
             GroupName = "";
             GroupSID = "";
-            bool KeyExists = false;
+            bool GroupExists = false;
             int Incremental = 0;
             string sPath = "";
             DirectoryEntry CheckGroup = new DirectoryEntry(DomainInfo.DN);
@@ -247,17 +248,17 @@ namespace DaldeVia
                         // the next number. GroupSID is overwritten by each taken name until a free
                         // one is found.
                         GroupSID = new System.Security.Principal.SecurityIdentifier(CheckGroup.Properties["objectSid"][0] as byte[], 0).Value;
-                        KeyExists = true;
+                        GroupExists = true;
                     }
                     catch (COMException)
                     {
-                        KeyExists = false;
+                        GroupExists = false;
                     }
-                } while (KeyExists);
+                } while (GroupExists);
 
-                // The loop exits only when KeyExists is false, so this branch is always taken once
-                // the loop ends.
-                if (!KeyExists)
+                // The loop exits only when GroupExists is false, so this branch is always taken
+                // once the loop ends.
+                if (!GroupExists)
                 {
                     try
                     {
@@ -469,12 +470,12 @@ namespace DaldeVia
         {
             try
             {
-                string staffPath = string.Format(@"WinNT://{0}/{1},group", ComputerName, LocalGroupName);
-                using (DirectoryEntry deStaff = new DirectoryEntry(staffPath))
+                string localGroupPath = string.Format(@"WinNT://{0}/{1},group", ComputerName, LocalGroupName);
+                using (DirectoryEntry deLocalGroup = new DirectoryEntry(localGroupPath))
                 {
                     // "Members" is called on the native ADSI group and yields COM objects, each of
                     // which is wrapped in a DirectoryEntry below.
-                    foreach (object member in (IEnumerable)deStaff.Invoke("Members"))
+                    foreach (object member in (IEnumerable)deLocalGroup.Invoke("Members"))
                     {
                         using (DirectoryEntry deMember = new DirectoryEntry(member))
                         {
@@ -515,13 +516,13 @@ namespace DaldeVia
             try
             {
                 string groupPath = string.Format(@"WinNT://{0}/{1},group", DomainName, DomainGroupName);
-                string staffPath = string.Format(@"WinNT://{0}/{1},group", ComputerName, LocalGroupName);
-                using (DirectoryEntry deStaff = new DirectoryEntry(staffPath))
+                string localGroupPath = string.Format(@"WinNT://{0}/{1},group", ComputerName, LocalGroupName);
+                using (DirectoryEntry deLocalGroup = new DirectoryEntry(localGroupPath))
                 {
                     // The ADSI Add call takes the member's ADsPath as its argument, here the
                     // domain group in WinNT form.
-                    deStaff.Invoke("Add", new object[] { groupPath });
-                    deStaff.CommitChanges();
+                    deLocalGroup.Invoke("Add", new object[] { groupPath });
+                    deLocalGroup.CommitChanges();
                 }
                 Message = string.Format("{0}\t\"{1}\"\t{2}", "RemotelyAddDomainUserToGroup", ComputerName + "|" + LocalGroupName + "|" + DomainGroupName, "Domain group added to local group");
                 return true;
@@ -550,11 +551,11 @@ namespace DaldeVia
             try
             {
                 string groupPath = string.Format(@"WinNT://{0}/{1},group", DomainName, DomainGroupName);
-                string staffPath = string.Format(@"WinNT://{0}/{1},group", ComputerName, LocalGroupName);
-                using (DirectoryEntry deStaff = new DirectoryEntry(staffPath))
+                string localGroupPath = string.Format(@"WinNT://{0}/{1},group", ComputerName, LocalGroupName);
+                using (DirectoryEntry deLocalGroup = new DirectoryEntry(localGroupPath))
                 {
-                    deStaff.Invoke("Remove", new object[] { groupPath });
-                    deStaff.CommitChanges();
+                    deLocalGroup.Invoke("Remove", new object[] { groupPath });
+                    deLocalGroup.CommitChanges();
                 }
                 Message = string.Format("{0}\t\"{1}\"\t{2}", "RemotelyRemoveDomainGroupFromLocalGroup", ComputerName + "|" + LocalGroupName + "|" + DomainGroupName, "Domain group removed from local group");
                 return true;
@@ -569,15 +570,15 @@ namespace DaldeVia
         {
             try
             {
-                string groupPath = string.Format(@"WinNT://{0}/{1},{2}", MemberScope, MemberName, MemberType);
-                string staffPath = string.Format(@"WinNT://{0}/{1},{2}", GroupScope, GroupName, "group");
-                using (DirectoryEntry deStaff = new DirectoryEntry(staffPath))
+                string memberPath = string.Format(@"WinNT://{0}/{1},{2}", MemberScope, MemberName, MemberType);
+                string localGroupPath = string.Format(@"WinNT://{0}/{1},{2}", GroupScope, GroupName, "group");
+                using (DirectoryEntry deLocalGroup = new DirectoryEntry(localGroupPath))
                 {
                     // GroupAction is passed to the ADSI group object as a method name, so it must
                     // be a method that the group exposes and that takes one ADsPath, such as "Add"
                     // or "Remove".
-                    deStaff.Invoke(GroupAction, new object[] { groupPath });
-                    deStaff.CommitChanges();
+                    deLocalGroup.Invoke(GroupAction, new object[] { memberPath });
+                    deLocalGroup.CommitChanges();
                 }
                 // The message is tab-separated: the action name, the group as scope\name, and then
                 // the member, action and result joined by '|'.
@@ -1260,8 +1261,8 @@ namespace DaldeVia
                         // returns null.
                         search.Sort.Direction = SortDirection.Ascending;
                         search.Sort.PropertyName = "cn";
-                        var returnCols = search.FindAll();
-                        foreach (SearchResult searchResult in returnCols)
+                        SearchResultCollection results = search.FindAll();
+                        foreach (SearchResult searchResult in results)
                         {
                             string distinguishedName = "";
                             string operatingSystem = "";
@@ -1308,8 +1309,8 @@ namespace DaldeVia
                                 description = "";
                             }
 
-                            DirectoryEntry folder = searchResult.GetDirectoryEntry();
-                            DirectoryEntry parent = folder.Parent;
+                            DirectoryEntry computer = searchResult.GetDirectoryEntry();
+                            DirectoryEntry parent = computer.Parent;
                             if (!string.IsNullOrEmpty(parent.Path))
                             {
                                 Parent = parent.Path;
@@ -1578,16 +1579,16 @@ namespace DaldeVia
                 DN = DirectoryEntry.Properties["distinguishedName"][0].ToString();
             }
 
-            foreach (string temp in DNs)
+            foreach (string containerDN in DNs)
             {
-                if (DN.ToLower().EndsWith(temp.ToLower()) && temp != "") { return true; }
+                if (DN.ToLower().EndsWith(containerDN.ToLower()) && containerDN != "") { return true; }
             }
             PropertyValueCollection memberOf = DirectoryEntry.Properties["memberOf"];
-            foreach (string i in memberOf)
+            foreach (string groupDN in memberOf)
             {
-                foreach (string temp in DNs)
+                foreach (string containerDN in DNs)
                 {
-                    if (i.ToLower() == temp.ToLower() && temp != "") { return true; }
+                    if (groupDN.ToLower() == containerDN.ToLower() && containerDN != "") { return true; }
                 }
             }
             return false;
@@ -1810,28 +1811,28 @@ namespace DaldeVia
         /// returns security groups including nested ones, and it can throw when a group cannot be
         /// resolved.
         /// </summary>
-        public static List<System.DirectoryServices.AccountManagement.GroupPrincipal> GetGroups(string userName)
+        public static List<GroupPrincipal> GetGroups(string userName)
         {
-            List<System.DirectoryServices.AccountManagement.GroupPrincipal> result = new List<System.DirectoryServices.AccountManagement.GroupPrincipal>();
+            List<GroupPrincipal> result = new List<GroupPrincipal>();
 
             // establish domain context
-            System.DirectoryServices.AccountManagement.PrincipalContext yourDomain = new System.DirectoryServices.AccountManagement.PrincipalContext(System.DirectoryServices.AccountManagement.ContextType.Domain);
+            PrincipalContext domain = new PrincipalContext(ContextType.Domain);
 
             // find your user
-            System.DirectoryServices.AccountManagement.UserPrincipal user = System.DirectoryServices.AccountManagement.UserPrincipal.FindByIdentity(yourDomain, userName);
+            UserPrincipal user = UserPrincipal.FindByIdentity(domain, userName);
 
             // if found - grab its groups
             if (user != null)
             {
-                System.DirectoryServices.AccountManagement.PrincipalSearchResult<System.DirectoryServices.AccountManagement.Principal> groups = user.GetAuthorizationGroups();
+                PrincipalSearchResult<Principal> groups = user.GetAuthorizationGroups();
 
                 // iterate over all groups
-                foreach (System.DirectoryServices.AccountManagement.Principal p in groups)
+                foreach (Principal p in groups)
                 {
                     // make sure to add only group principals
-                    if (p is System.DirectoryServices.AccountManagement.GroupPrincipal)
+                    if (p is GroupPrincipal)
                     {
-                        result.Add((System.DirectoryServices.AccountManagement.GroupPrincipal)p);
+                        result.Add((GroupPrincipal)p);
                     }
                 }
             }
